@@ -95,8 +95,8 @@ public static class ComboFormatter
     {
         >= VirtualKey.A and <= VirtualKey.Z => ((char)k).ToString(), // "A".."Z" accepted by parser
         >= VirtualKey.Number0 and <= VirtualKey.Number9 => ((char)k).ToString(),
-        VirtualKey.RightBracket => "]",    // "rbracket" also accepted by parser
-        VirtualKey.LeftBracket => "[",     // "lbracket" also accepted by parser
+        (VirtualKey)0xDD => "]",           // VK_OEM_6; "rbracket" also accepted by parser
+        (VirtualKey)0xDB => "[",           // VK_OEM_4; "lbracket" also accepted by parser
         VirtualKey.Space => "space",
         VirtualKey.Up => "up",
         VirtualKey.Down => "down",

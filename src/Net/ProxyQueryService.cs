@@ -161,7 +161,7 @@ public sealed class ProxyQueryService
         }
     }
 
-    /// A 429 is overloaded or rate-limited — share the body parse with the stream path.
+    /// A 429 is over-cap or rate-limited — share the body parse with the stream path.
     private static ServerError Parse429(string body, HttpResponseMessage response)
     {
         int? headerReset = null;
@@ -174,7 +174,7 @@ public sealed class ProxyQueryService
 
     /// Parses a backend 429 body into a ServerError.
     /// Two shapes share 429: `{error, resetInSeconds}` is rate-limited; `{error, tokensRemaining}`
-    /// (and the usageWarning flags) is an overloaded/over-cap response.
+    /// (and the usageWarning flags) is an over-cap response.
     internal static ServerError Classify429(string body, int? resetHeader)
     {
         string? error = null;
@@ -196,12 +196,12 @@ public sealed class ProxyQueryService
         catch (System.Text.Json.JsonException) { }
 
         // A reset in the body wins over the header. Any reset value at all makes it RateLimited;
-        // otherwise Overloaded, e.g. body {"tokensRemaining":0} with no header gives Overloaded
+        // otherwise CapExceeded, e.g. body {"tokensRemaining":0} with no header gives CapExceeded
         // with TokensRemaining 0.
         var reset = resetInSeconds ?? resetHeader;
         return reset is { } r
             ? new ServerError(ServerErrorKind.RateLimited, error, ResetInSeconds: r)
-            : new ServerError(ServerErrorKind.Overloaded, error,
+            : new ServerError(ServerErrorKind.CapExceeded, error,
                 TokensRemaining: tokensRemaining, UsageWarning75: warn75, UsageWarning90: warn90);
     }
 

@@ -59,10 +59,10 @@ public static class SseParser
                 return new ProxyEvent.Chunk(GetString(root, "text") ?? string.Empty);
 
             case "error":
-                // Every error frame maps to ProxyFailure; reset time, remaining tokens and warning
+                // Every error frame maps to ServerMessage; reset time, remaining tokens and warning
                 // flags are never read from the frame.
                 return new ProxyEvent.Error(new ServerError(
-                    ServerErrorKind.ProxyFailure,
+                    ServerErrorKind.ServerMessage,
                     GetString(root, "message") ?? "The server reported an error.",
                     ResetInSeconds: null,
                     TokensRemaining: null,

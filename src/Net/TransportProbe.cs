@@ -49,7 +49,7 @@ internal static class TransportProbe
         Diagnostics.Log("probe: === 429 classify (synthetic) ===");
         // Has resetInSeconds, so it is expected to classify as RateLimited.
         var rate = ProxyQueryService.Classify429("{\"error\":\"Too many requests\",\"resetInSeconds\":9}", null);
-        // No reset value in body or header, so it is expected to classify as Overloaded with the
+        // No reset value in body or header, so it is expected to classify as CapExceeded with the
         // cap fields filled.
         var over = ProxyQueryService.Classify429("{\"error\":\"Out of credits\",\"tokensRemaining\":0,\"usageWarning90\":true}", null);
         Diagnostics.Log($"classify rate-limit -> {rate.Kind} resetIn={rate.ResetInSeconds}");

@@ -95,11 +95,11 @@ namespace Garrotix.Session
             if (line == _lastLine) return;
             _lastLine = line;
 
-            // Once expired the line can no longer change, so the timer stops; the Blocker card
+            // Once expired the line can no longer change, so the timer stops; the Blocking card
             // stays until the trigger disappears.
             if (expired) _timer?.Stop();
 
-            var kind = expired ? NotificationKind.Blocker : NotificationKind.Info;
+            var kind = expired ? NotificationKind.Blocking : NotificationKind.Informational;
 
             // Blank line between configured body and live line.
             var combined = string.IsNullOrEmpty(_bodyMarkdown)
