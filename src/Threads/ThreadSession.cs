@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Threading.Tasks;
 
 using Garrotix.Capture;
@@ -31,6 +32,19 @@ public sealed class ThreadSession
     public bool KeepAiHistory { get; private set; }
 
     public void SetKeepAiHistory(bool on) => KeepAiHistory = on;
+
+    /// <summary>
+    /// The prompt as sent: while KeepAiHistory is on, the thread's earlier turns that were kept
+    /// as conversation go ahead of it as context.
+    /// </summary>
+    public string PromptWithContext(CaptureThread thread, string prompt)
+    {
+        var earlier = KeepAiHistory ? thread.Turns.Where(t => t.KeepAiHistory).OrderBy(t => t.CreatedAt).ToList() : new();
+        if (earlier.Count == 0) return prompt;
+        var sb = new StringBuilder("Earlier in this conversation:\n");
+        foreach (var t in earlier) sb.Append("\nUser: ").Append(t.Prompt).Append("\nAssistant: ").Append(t.Response).Append('\n');
+        return sb.Append("\nNow: ").Append(prompt).ToString();
+    }
 
     /// <summary>Starts a fresh thread, discarding the one in progress.</summary>
     public CaptureThread NewThread()
