@@ -4,8 +4,8 @@ using Garrotix.Interop;
 namespace Garrotix.Capture;
 
 /// <summary>
-/// Captures the monitor a window stands on with a GDI copy of the screen. Without CAPTUREBLT
-/// the copy leaves out layered windows, so the overlay's own reply window is not captured.
+/// Captures the monitor a window stands on with a GDI copy of the screen. The overlay and its
+/// reply window keep themselves out of it (WDA_EXCLUDEFROMCAPTURE).
 /// </summary>
 public static class ScreenCapture
 {

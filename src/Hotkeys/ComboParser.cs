@@ -42,6 +42,16 @@ internal static class ComboParser
         return TryParseKey(parts[^1], out vk) && modifiers != 0;
     }
 
+    /// <summary>
+    /// Whether two combos register the same keys: "Shift+Ctrl+h" and "Ctrl+Shift+H" do. Combos
+    /// that do not parse are compared as text, ignoring case.
+    /// </summary>
+    public static bool Same(string? a, string? b)
+    {
+        if (TryParse(a, out var ma, out var ka) && TryParse(b, out var mb, out var kb)) return ma == mb && ka == kb;
+        return string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
+    }
+
     // Maps key tokens to Win32 virtual-key codes. The bracket keys accept both
     // "rbracket"/"lbracket" and the literal "]"/"[".
     private static bool TryParseKey(string key, out uint vk)

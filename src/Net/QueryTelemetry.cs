@@ -55,6 +55,12 @@ public sealed class QueryTelemetry
         catch { /* end-of-query telemetry must never log or surface an error */ }
     }
 
+    /// The record of one finished query: the done frame's usage against the usage before it.
+    public static Record Build(string model, string prompt, bool hasImage, double responseTimeMs,
+        double timeToFirstTokenMs, QueryUsage usage, Session.UsageState before) =>
+        new(model, usage.UsedFallback, prompt.Length, hasImage, responseTimeMs, timeToFirstTokenMs,
+            usage.TokensUsed, before.TokensUsed, usage.TokensRemaining, before.TokenCap, usage.OverCap);
+
     public sealed record Record(
         string ModelUsed,
         bool UsedFallback,

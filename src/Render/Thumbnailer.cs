@@ -12,7 +12,7 @@ namespace Garrotix.Render;
 //   FromFrameAsync — captured frame -> SoftwareBitmap -> optional downscale
 //                    -> JPEG base64 data URI, no file I/O.
 //   FromFileAsync  — image file on disk -> same downscale/encode steps.
-//   WritePngAsync  — full-size PNG written to the given path.
+//   WritePngAsync  — full-size PNG written to the given path (PngAsync gives its bytes).
 public static class Thumbnailer
 {
     private const float JpegQuality = 0.7f;
@@ -103,6 +103,14 @@ public static class Thumbnailer
     // Full-size frame -> PNG file at `path`.
     public static async Task WritePngAsync(CapturedFrame frame, string path)
     {
+        var pngBytes = await PngAsync(frame);
+        // Unlike the thumbnail methods, exceptions here reach the caller.
+        await File.WriteAllBytesAsync(path, pngBytes);
+    }
+
+    // Full-size frame -> PNG bytes, as sent with a query and written to a thread's folder.
+    public static async Task<byte[]> PngAsync(CapturedFrame frame)
+    {
         var bytes = frame.Bgra;
         // Same in-place alpha overwrite as the thumbnail path, so the saved PNG is always fully
         // opaque.
@@ -124,7 +132,6 @@ public static class Thumbnailer
             await reader.LoadAsync(size);
             reader.ReadBytes(pngBytes);
         }
-        // Unlike the thumbnail methods, exceptions here reach the caller.
-        await File.WriteAllBytesAsync(path, pngBytes);
+        return pngBytes;
     }
 }

@@ -62,6 +62,18 @@ namespace Garrotix.Session
     {
         public static readonly UsageState Empty = new(0, 0, 0, false, false, false, "", "");
 
+        // Usage after a query's done frame: its tokens added, the server's remaining count and
+        // flags taken. A done frame that reports no remaining count (0 without overCap) leaves
+        // the remaining count less this query's tokens.
+        public UsageState After(Garrotix.Net.QueryUsage q) => this with
+        {
+            TokensUsed = TokensUsed + q.TokensUsed,
+            TokensRemaining = q.TokensRemaining > 0 || q.OverCap ? q.TokensRemaining : Math.Max(0, TokensRemaining - q.TokensUsed),
+            UsageWarning75 = q.UsageWarning75,
+            UsageWarning90 = q.UsageWarning90,
+            BlurResponses = q.BlurResponses,
+        };
+
         // Tolerant read of a config element — missing fields yield 0 / false /
         // empty rather than faulting.
         public static UsageState Parse(JsonElement config)

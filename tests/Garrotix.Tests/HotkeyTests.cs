@@ -100,3 +100,17 @@ public class HotkeyTests
         Assert.Equal("Ctrl+Shift+Alt+Space", HotkeyStore.EffectiveFor("capture"));
     }
 }
+
+public class ComboSameTests
+{
+    [Theory]
+    [InlineData("Shift+Ctrl+h", "Ctrl+Shift+H", true)]
+    [InlineData("windows+l", "Win+L", true)]
+    [InlineData("Ctrl+]", "Control+rbracket", true)]
+    [InlineData("Ctrl+H", "Alt+H", false)]
+    [InlineData("Ctrl+H", "Ctrl+J", false)]
+    [InlineData("Cmd+X", " cmd+x", true)]
+    [InlineData("Cmd+X", "Ctrl+X", false)]
+    public void Combos_are_the_same_when_they_register_the_same_keys(string a, string b, bool same)
+        => Assert.Equal(same, ComboParser.Same(a, b));
+}
