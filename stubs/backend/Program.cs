@@ -15,7 +15,10 @@ var app = builder.Build();
 var root = builder.Environment.ContentRootPath;
 var accounts = JsonSerializer.Deserialize<List<Account>>(File.ReadAllText(Path.Combine(root, "accounts.json")),
     new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
-var tokens = new ConcurrentDictionary<string, Account>();
+// A rotated token stays good for a short grace, so a request already under way with it, or a
+// second verify, still passes.
+var tokens = new ConcurrentDictionary<string, (Account Account, DateTime? Expires)>();
+var rotationGrace = TimeSpan.FromSeconds(30);
 var requests = new ConcurrentDictionary<string, Queue<DateTime>>();
 const int RateLimit = 10;
 var rateWindow = TimeSpan.FromSeconds(60);
@@ -31,14 +34,15 @@ var hotkeys = new Dictionary<string, string>
 string Issue(Account a)
 {
     var t = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
-    tokens[t] = a;
+    tokens[t] = (a, null);
     return t;
 }
 
 Account? Bearer(HttpRequest r)
 {
     var h = r.Headers.Authorization.ToString();
-    return h.StartsWith("Bearer ") && tokens.TryGetValue(h[7..], out var a) ? a : null;
+    return h.StartsWith("Bearer ") && tokens.TryGetValue(h[7..], out var t) && (t.Expires is null || t.Expires > DateTime.UtcNow)
+        ? t.Account : null;
 }
 
 string BaseUrl(HttpRequest r) => $"{r.Scheme}://{r.Host}";
@@ -120,7 +124,8 @@ app.MapPost("/api/auth/app-verify", (HttpRequest r) =>
 {
     var a = Bearer(r);
     if (a is null) return Results.Json(new { error = "Session expired." }, statusCode: 401);
-    tokens.TryRemove(r.Headers.Authorization.ToString()[7..], out _);
+    var old = r.Headers.Authorization.ToString()[7..];
+    tokens[old] = (a, tokens[old].Expires ?? DateTime.UtcNow + rotationGrace);
     return Results.Json(new { token = Issue(a), config = Config(a, r) });
 });
 
