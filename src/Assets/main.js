@@ -39,13 +39,19 @@
     }
   }
 
+  // An index without an image is a screenshot whose file is gone; an image without an index
+  // (the in-flight card's) is not saved yet, so it does not open.
   function image(entry, into) {
-    if (entry.imageIndex == null) return;
-    if (!entry.image) { into.appendChild(el("div", "thumb missing", "Screenshot missing")); return; }
+    if (!entry.image) {
+      if (entry.imageIndex != null) into.appendChild(el("div", "thumb missing", "Screenshot missing"));
+      return;
+    }
     var img = el("img", "thumb");
     img.src = entry.image;
     img.alt = "Screenshot";
-    img.addEventListener("click", function () { post({ type: "openImage", index: entry.imageIndex }); });
+    if (entry.imageIndex != null)
+      img.addEventListener("click", function () { post({ type: "openImage", index: entry.imageIndex }); });
+    else img.style.cursor = "default";
     into.appendChild(img);
   }
 
