@@ -131,7 +131,11 @@ public sealed partial class OverlayWindow
             SessionManager.Current.SetUsage(SessionManager.Current.Usage.After(usage));
             RefreshUsage();
         }) { Timer = timer };
-        sink.OnCompleted = text => _ = session.RecordTurnAsync(thread, prompt, frame, text, startedAt);
+        sink.OnCompleted = async text =>
+        {
+            try { await session.RecordTurnAsync(thread, prompt, frame, text, startedAt); }
+            catch (Exception ex) { Diagnostics.Log("record turn failed: " + ex.Message); }
+        };
         sink.OnDoneUsage = usage => QueryTelemetry.Fire(SessionManager.Current.Token ?? "", QueryTelemetry.Build(
             model, sent, image is not null, clock.Elapsed.TotalMilliseconds,
             sink.FirstTokenAt is { } first ? (first - startedAt).TotalMilliseconds : 0, usage, usageBefore));
