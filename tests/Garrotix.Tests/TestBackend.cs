@@ -26,6 +26,7 @@ internal static class TestBackend
         Root = Path.Combine(Path.GetTempPath(), "garrotix-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(Root, "temp"));
         Directory.CreateDirectory(Path.Combine(Root, "localappdata"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "localappdata"));
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "localappdata"));
         Environment.SetEnvironmentVariable("TEMP", Path.Combine(Root, "temp"));
