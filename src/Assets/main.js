@@ -6,6 +6,8 @@
   var thread = document.getElementById("thread");
   var block = document.getElementById("block");
   var live = null;        // the answer element of the in-flight turn
+  var following = false;  // the page was sent to the bottom and not scrolled up since
+  var lastTop = 0;
 
   function post(msg) { if (view) view.postMessage(typeof msg === "string" ? msg : JSON.stringify(msg)); }
 
@@ -47,6 +49,9 @@
       return;
     }
     var img = el("img", "thumb");
+    // A thumbnail grows the page once it loads: a followed answer stays in view, and the overlay's
+    // scroll strip gets the new height.
+    img.addEventListener("load", function () { if (following) toBottom(); metrics(); });
     img.src = entry.image;
     img.alt = "Screenshot";
     if (entry.imageIndex != null)
@@ -88,7 +93,7 @@
     return s.scrollHeight - s.scrollTop - s.clientHeight < 24;
   }
 
-  function toBottom() { var s = document.scrollingElement; s.scrollTop = s.scrollHeight; }
+  function toBottom() { var s = document.scrollingElement; s.scrollTop = s.scrollHeight; following = true; lastTop = s.scrollTop; }
 
   function metrics() {
     var s = document.scrollingElement;
@@ -158,7 +163,13 @@
     metrics();
   });
 
-  window.addEventListener("scroll", metrics, { passive: true });
+  // Only a move up stops following: content that grows under the view does not scroll it.
+  window.addEventListener("scroll", function () {
+    var top = document.scrollingElement.scrollTop;
+    if (top < lastTop) following = false; else if (atBottom()) following = true;
+    lastTop = top;
+    metrics();
+  }, { passive: true });
   window.addEventListener("resize", metrics);
   setClass(document.documentElement.className === "light");
   post("ready");
