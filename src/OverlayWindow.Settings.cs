@@ -58,7 +58,9 @@ public sealed partial class OverlayWindow
 
     private void OnOpacitySliderChanged(object sender, RangeBaseValueChangedEventArgs e)
     {
-        if (!_suppressOpacityChange) SetOpacity(e.NewValue);
+        // InitializeComponent raises a change when it sets the slider's Minimum, before the window
+        // exists; that is no user edit and must not overwrite the saved opacity.
+        if (!_suppressOpacityChange && _hwnd != IntPtr.Zero) SetOpacity(e.NewValue);
     }
 
     /// <summary>Blank restores the server's prompt.</summary>
