@@ -52,10 +52,13 @@ public sealed partial class OverlayWindow
 
     private async void OnSendClick(object sender, RoutedEventArgs e) => await SendFromWriteBoxAsync();
 
-    /// <summary>Send: the typed text with the staged frame if any; a staged frame alone takes the default prompt.</summary>
+    /// <summary>
+    /// Send: the typed text with the staged frame if any; a staged frame alone takes the default
+    /// prompt. While sending is blocked nothing is sent, so the staged frame stays.
+    /// </summary>
     private async Task SendFromWriteBoxAsync()
     {
-        if (WriteBox.Text.Trim().Length == 0 && _stagedFrame is null) return;
+        if (NotificationCenter.Current.HasBlocking || WriteBox.Text.Trim().Length == 0 && _stagedFrame is null) return;
         var frame = _stagedFrame;
         var prompt = PromptOrDefault();
         _stagedFrame = null;
