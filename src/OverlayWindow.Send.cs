@@ -115,7 +115,9 @@ public sealed partial class OverlayWindow
         var sent = session.PromptWithContext(thread, prompt);
         if (LocalSettings.Current.KeepPromptAfterSend != true) WriteBox.Text = "";
 
-        await _render.StreamStartAsync(thread, prompt, startedAt, frame, null, ComputeResponsePadding());
+        // The in-flight card's screenshot opens under the index that RecordTurnAsync will give it.
+        await _render.StreamStartAsync(thread, prompt, startedAt, frame,
+            frame is null ? null : thread.NextScreenshotIndex, ComputeResponsePadding());
         string? image = null;
         if (frame is not null)
         {

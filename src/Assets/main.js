@@ -41,8 +41,8 @@
     }
   }
 
-  // An index without an image is a screenshot whose file is gone; an image without an index
-  // (the in-flight card's) is not saved yet, so it does not open.
+  // An index without an image is a screenshot whose file is gone; an image without an index has
+  // nothing saved to open.
   function image(entry, into) {
     if (!entry.image) {
       if (entry.imageIndex != null) into.appendChild(el("div", "thumb missing", "Screenshot missing"));

@@ -28,9 +28,12 @@ public sealed class CaptureThread
 
     public ThreadScreenshot? Screenshot(int index) => Screenshots.FirstOrDefault(s => s.Index == index);
 
+    /// <summary>The index the next screenshot added will get.</summary>
+    public int NextScreenshotIndex => Screenshots.Count == 0 ? 0 : Screenshots.Max(s => s.Index) + 1;
+
     public ThreadScreenshot AddScreenshot(CapturedFrame frame)
     {
-        var index = Screenshots.Count == 0 ? 0 : Screenshots.Max(s => s.Index) + 1;
+        var index = NextScreenshotIndex;
         var shot = new ThreadScreenshot(index, $"shot-{index}.png") { Frame = frame };
         Screenshots.Add(shot);
         return shot;
