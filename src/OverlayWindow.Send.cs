@@ -153,7 +153,6 @@ public sealed partial class OverlayWindow
     {
         _render?.ShowServerError(e);
         if (e.Kind != ServerErrorKind.CapExceeded) return;
-        _render?.SetCreditBlock(true, e.Message);
         NotificationCenter.Current.Upsert(new NotificationMessage(NotificationMessage.CapId, NotificationKind.Blocking,
             "You're out of credits", e.Message ?? "Upgrade your plan to keep sending.", "Upgrade",
             AppConfig.Current.BackendUrl + "/account/billing"));

@@ -15,6 +15,8 @@ public sealed class NotificationCenter
 
     public bool Has(string id) => _byId.ContainsKey(id);
 
+    public NotificationMessage? Get(string id) => _byId.GetValueOrDefault(id);
+
     public bool HasBlocking => _byId.Values.Any(m => m.Kind == NotificationKind.Blocking);
 
     /// <summary>

@@ -229,8 +229,11 @@ public sealed class RenderController
 
     public void SetCreditBlock(bool show, string? message = null)
     {
-        // Kept so the block survives a page reload and is replayed on "ready".
-        _creditBlock = show ? (message ?? "You're out of credits.") : null;
+        // Kept so the block survives a page reload and is replayed on "ready". An unchanged block
+        // is not posted again, so each notice refresh does not scroll the page.
+        var block = show ? (message ?? "You're out of credits.") : null;
+        if (block == _creditBlock) return;
+        _creditBlock = block;
         Post(new { type = "block", show, message = _creditBlock });
     }
 
