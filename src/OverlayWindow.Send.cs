@@ -148,6 +148,26 @@ public sealed partial class OverlayWindow
         await _proxy.QueryAsync(sent, model, image, token, sink, cts.Token, timer);
     }
 
+    /// <summary>
+    /// A note stays on this machine: the write box's text, with the staged screenshot if any, is
+    /// saved on the open thread and the thread redrawn. A blocking notice does not stop it.
+    /// </summary>
+    private async void OnNoteClick(object sender, RoutedEventArgs e)
+    {
+        var text = WriteBox.Text.Trim();
+        if (text.Length == 0 && _stagedFrame is null) return;
+        var frame = _stagedFrame;
+        _stagedFrame = null;
+        StagedChip.Visibility = Visibility.Collapsed;
+        WriteBox.Text = "";
+        try
+        {
+            await ThreadSession.Current.AddNoteAsync(text, frame);
+            if (_render is not null) await _render.RenderThreadAsync(ThreadSession.Current.Thread, ComputeResponsePadding());
+        }
+        catch (Exception ex) { Diagnostics.Log("add note failed: " + ex.Message); }
+    }
+
     /// <summary>A rate limit or server message is shown in the answer; the cap also blocks sending.</summary>
     private void OnQueryServerError(ServerError e)
     {

@@ -55,6 +55,16 @@ public class ThreadTests
     }
 
     [Fact]
+    public async Task A_note_written_by_hand_lists_as_a_note_thread()
+    {
+        var session = ThreadSession.Current;
+        var open = session.NewThread();
+        await session.AddNoteAsync("remember the port");
+        var row = (await Store.ListAsync()).Single(r => r.Id == open.Id);
+        Assert.Equal((ThreadKind.Note, "remember the port", 1), (row.Kind, row.Preview, row.Count));
+    }
+
+    [Fact]
     public async Task A_thread_whose_screenshot_file_is_missing_still_loads()
     {
         var t = new CaptureThread();
