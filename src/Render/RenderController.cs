@@ -53,9 +53,12 @@ public sealed class RenderController
         _web.Source = new Uri($"https://{VirtualHost}/index.html");
     }
 
-    // CSS hooks key off this class.
+    // CSS hooks key off this class. The script runs before the document has its <html> element,
+    // so it sets the class as soon as that element is inserted, before main.js reads it.
     private static string ThemeInjection(bool light) =>
-        $"document.documentElement.className='{(light ? "light" : "dark")}';";
+        $"(function(c){{function s(){{var e=document.documentElement;if(e)e.className=c;return e;}}" +
+        $"if(!s())new MutationObserver(function(r,o){{if(s())o.disconnect();}})" +
+        $".observe(document,{{childList:true}});}})('{(light ? "light" : "dark")}');";
 
     public async Task SetThemeAsync(bool light)
     {
