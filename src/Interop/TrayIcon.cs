@@ -35,6 +35,8 @@ public sealed class TrayIcon : IDisposable
     private readonly NativeMethods.SubclassProc _proc;
     private bool _added;
     private bool _disposed;
+    /// <summary>The icon extracted from the executable, destroyed at Dispose; the stock fallback is shared and is not.</summary>
+    private nint _extractedIcon;
 
     public TrayIcon(nint hwnd, string tooltip, Action onToggle, Action onQuit)
     {
@@ -71,7 +73,7 @@ public sealed class TrayIcon : IDisposable
     /// Extracts the icon embedded in the application executable. If that fails,
     /// falls back to the stock IDI_APPLICATION icon.
     /// </summary>
-    private static nint LoadTrayIcon()
+    private nint LoadTrayIcon()
     {
         try
         {
@@ -80,7 +82,7 @@ public sealed class TrayIcon : IDisposable
             {
                 var small = new nint[1];
                 var extracted = NativeMethods.ExtractIconExW(exe, 0, null, small, 1);
-                if (extracted > 0 && small[0] != nint.Zero) return small[0];
+                if (extracted > 0 && small[0] != nint.Zero) return _extractedIcon = small[0];
             }
         }
         catch
@@ -189,6 +191,7 @@ public sealed class TrayIcon : IDisposable
         Remove();
         // Same proc and ID as in SetWindowSubclass; if either differs the subclass is not removed.
         NativeMethods.RemoveWindowSubclass(_hwnd, _proc, (nint)SubclassId);
+        if (_extractedIcon != nint.Zero) NativeMethods.DestroyIcon(_extractedIcon);
     }
 
     private static readonly nint SubclassId = new nint(3);
