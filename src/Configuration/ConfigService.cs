@@ -30,8 +30,8 @@ public static class ConfigService
 
         // Server-supplied model catalog.
         var availableModels = ModelCatalog.ParseAvailable(rawConfig);
-        var selectedMac = server.DefaultModel ?? serverModel;
-        ModelCatalog.Apply(availableModels, selectedMac);
+        var selectedModel = server.DefaultModel ?? serverModel;
+        ModelCatalog.Apply(availableModels, selectedModel);
 
         // Hotkeys: server combos over bootstrap defaults, then user overrides;
         // re-registered only when the effective map changed.
