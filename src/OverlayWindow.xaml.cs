@@ -53,7 +53,7 @@ public sealed partial class OverlayWindow : Window
     private TrayIcon? _tray;
     private IntPtr _priorForegroundForEdit;
     private bool _visible;
-    private double _opacity = 0.88;                 // current opacity slider value
+    private double _opacity = OpacityDefault;       // current opacity slider value
     private const double OpacityFloor = 0.35;
     private const double OpacityDefault = 0.88;
     private const double OpacityStep = 0.05;

@@ -113,7 +113,7 @@ namespace Garrotix.Session
             // leaves the card alone.
             if (usage.TokenCap > 0 && usage.TokensRemaining > 0)
             {
-                NotificationCenter.Current.Remove("cap");
+                NotificationCenter.Current.Remove(NotificationMessage.CapId);
             }
 
             _overlay.RefreshNotifications();
