@@ -327,8 +327,8 @@ public sealed class RenderController
     }
 
     // Must match body.dark/body.light in main.css — a mismatch is a flash of white at load.
-    private static readonly Windows.UI.Color DarkBg  = Windows.UI.Color.FromArgb(0xFF, 0x1C, 0x1E, 0x24);
-    private static readonly Windows.UI.Color LightBg = Windows.UI.Color.FromArgb(0xFF, 0xF7, 0xF5, 0xF0);
+    internal static readonly Windows.UI.Color DarkBg  = Windows.UI.Color.FromArgb(0xFF, 0x1C, 0x1E, 0x24);
+    internal static readonly Windows.UI.Color LightBg = Windows.UI.Color.FromArgb(0xFF, 0xF7, 0xF5, 0xF0);
 
     // The injected theme script installed at startup. Tracked so it can be removed before a new
     // one is added — otherwise both the old and new scripts run on the next navigation.
