@@ -13,11 +13,10 @@ internal static class AppHttp
 
     public static HttpClient Create(TimeSpan timeout)
     {
-        var client = new HttpClient(new AppHeaderHandler(Version))
+        return new HttpClient(new AppHeaderHandler(Version))
         {
             Timeout = timeout,
         };
-        return client;
     }
 
     private sealed class AppHeaderHandler : DelegatingHandler
